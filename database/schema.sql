@@ -23,3 +23,11 @@ CREATE TABLE FidelityCards (
     ActivationTime DATETIME NULL,
     PendingRequestTime DATETIME NULL
 );
+
+CREATE TABLE FidelityRedemptionRules (
+    FidelityRedemptionRuleId INT NOT NULL PRIMARY KEY,
+    FidelityCardTypeId INT NOT NULL,
+    Description NVARCHAR(200) NULL,
+    Points INT NOT NULL,
+    DiscountValue DECIMAL(18, 2) NOT NULL
+);
