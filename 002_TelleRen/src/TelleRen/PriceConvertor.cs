@@ -38,8 +38,12 @@ namespace TelleRen
 
                         // A single fraction digit, as from 3.5m, is read as tenths, so 5 is
                         // written "cincizeci Bani".
-                        switch (w)
+                        switch (l[1].StartsWith("0") && w != 0 ? -1 : w)
                         {
+                            case -1:
+                                // A fraction with a leading zero, as "05" from 12.05m, is hundredths.
+                                s += Con(w).Trim().Replace("Lei", "Bani");
+                                break;
                             case 1:
                                 s += "zece Bani";
                                 break;

@@ -47,14 +47,15 @@ namespace TelleRen
                     throw new Exception("The barcode must be numeric");
             }
             sum = 0;
-            // Even indexes weigh 3, odd 1; a sum of 47 gives 3.
+            // Odd indexes (from the right of the twelve data digits, the first) weigh 3, even 1; a sum
+            // of 47 gives 3.
             for (int i = 11; i >= 0; i--)
             {
                 int number = data[i] - 48; //ASCII: '0' = 48
                 if ((i & 1) == 1)
-                    sum += number;
-                else
                     sum += number * 3;
+                else
+                    sum += number;
             }
             int cd = sum % 10;
             return cd == 0 ? 0 : 10 - cd;
