@@ -1,5 +1,6 @@
 // Example of part 003: enrols a virtual fidelity card as the POS does and reads it back.
 // Usage: PromoEngineFidelity.Example <store connection string> <first name> <last name> <email>
+//        PromoEngineFidelity.Example <store connection string> <card barcode>   (reads an existing card)
 using System;
 using System.Data.SqlClient;
 using PromoEngine.Fidelity;
@@ -8,9 +9,9 @@ public static class Program
 {
     public static int Main(string[] args)
     {
-        if (args.Length < 4)
+        if (args.Length != 2 && args.Length < 4)
         {
-            Console.Error.WriteLine("Usage: PromoEngineFidelity.Example <store connection string> <first name> <last name> <email>");
+            Console.Error.WriteLine("Usage: PromoEngineFidelity.Example <store connection string> (<first name> <last name> <email> | <card barcode>)");
             return 2;
         }
         FidelityDefaults.RemoteConnectionString = args[0];
@@ -19,6 +20,11 @@ public static class Program
         try
         {
             EngageCRMFidelityEngine engine = new EngageCRMFidelityEngine();
+            if (args.Length == 2)
+            {
+                Print(engine, args[1]);
+                return 0;
+            }
             FidelityResponse card = engine.GetVirtualCard(new EnrollRequest { firstName = args[1], lastName = args[2], email = args[3], gender = 1, marketingContent = true });
             Console.WriteLine("New card {0} for contact {1}", card.CardNumber, card.contactInfo.ContactId);
 
@@ -37,11 +43,7 @@ public static class Program
                 command.ExecuteNonQuery();
             }
 
-            FidelityResponse info = engine.GetCardInfo(card.CardNumber);
-            Console.WriteLine("Card {0}: {1} points, expires {2:yyyy-MM-dd}", info.CardNumber, info.CardInfo.AvailablePointsAmount, info.CardInfo.ExpireDate);
-            foreach (RedemptionRule rule in engine.GetFidelityRedemptionRules(info.CardNumber, info.CardInfo.AvailablePointsAmount, 0, true))
-                Console.WriteLine("Rule {0}: {1} points, {2}{3}", rule.FidelityRedemptionRuleId, rule.Points, rule.Description,
-                    rule.Points <= info.CardInfo.AvailablePointsAmount ? "" : " (not reached)");
+            Print(engine, card.CardNumber);
             return 0;
         }
         catch (Exception ex)
@@ -49,5 +51,14 @@ public static class Program
             Console.Error.WriteLine(ex.Message);
             return 1;
         }
+    }
+
+    private static void Print(EngageCRMFidelityEngine engine, string barcode)
+    {
+        FidelityResponse info = engine.GetCardInfo(barcode);
+        Console.WriteLine("Card {0}: {1} points, expires {2:yyyy-MM-dd}", info.CardNumber, info.CardInfo.AvailablePointsAmount, info.CardInfo.ExpireDate);
+        foreach (RedemptionRule rule in engine.GetFidelityRedemptionRules(barcode, info.CardInfo.AvailablePointsAmount, 0, true))
+            Console.WriteLine("Rule {0}: {1} points, {2}{3}", rule.FidelityRedemptionRuleId, rule.Points, rule.Description,
+                rule.Points <= info.CardInfo.AvailablePointsAmount ? "" : " (not reached)");
     }
 }

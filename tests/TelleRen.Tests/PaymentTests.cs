@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
+using System.Threading.Tasks;
 using Stubs;
 using TelleRen;
 using TelleRen.Payments;
@@ -38,16 +39,16 @@ public sealed class PaymentTests : IDisposable
     static List<ScalapayItem> Items() => new List<ScalapayItem> { new ScalapayItem { Name = "Sunglasses", Quantity = 1, Price = 120m, Cashier = "Op 7" } };
 
     [Fact]
-    public void T1_BarcodeOrderStatusAndRefund()
+    public async Task T1_BarcodeOrderStatusAndRefund()
     {
         var client = new ScalapayClient("spay-key");
-        ScalapayOrderResponse order = client.CreateBarcodeOrder("SCALA-1", 120m, "DOC-1", Items()).Result;
+        ScalapayOrderResponse order = await client.CreateBarcodeOrder("SCALA-1", 120m, "DOC-1", Items());
         Assert.Equal("pending", order.Status);
         Assert.Equal("DOC-1", order.MerchantReference);
         Assert.Equal(120m, (decimal)scalapay.Orders[order.Token]["amount"]);
 
-        Assert.Equal(order.Token, client.GetInstoreOrder(order.Token).Result.Token);
-        Assert.Contains("404", Assert.Throws<AggregateException>(() => client.GetInstoreOrder("unknown").Result).InnerException.Message);
+        Assert.Equal(order.Token, (await client.GetInstoreOrder(order.Token)).Token);
+        Assert.Contains("404", (await Assert.ThrowsAsync<HttpRequestException>(() => client.GetInstoreOrder("unknown"))).Message);
 
         Assert.True(client.RefundInstoreOrder(order.Token, 100m, null));
         Assert.Contains("Scalapay API error 400", Assert.Throws<HttpRequestException>(() => client.RefundInstoreOrder(order.Token, 20.01m, null)).Message);
@@ -56,27 +57,27 @@ public sealed class PaymentTests : IDisposable
     }
 
     [Fact]
-    public void T1_PayByLinkOrderNeedsAContactAndCanBeVoided()
+    public async Task T1_PayByLinkOrderNeedsAContactAndCanBeVoided()
     {
         var client = new ScalapayClient("spay-key");
-        Assert.Throws<ArgumentException>(() => client.CreatePayByLinkOrder(50m, "DOC-2", Items(), new ScalapayPaymentRequestContact()).GetAwaiter().GetResult());
+        await Assert.ThrowsAsync<ArgumentException>(() => client.CreatePayByLinkOrder(50m, "DOC-2", Items(), new ScalapayPaymentRequestContact()));
         Assert.Empty(scalapay.Orders);
 
-        ScalapayOrderResponse order = client.CreatePayByLinkOrder(50m, "DOC-2", Items(), new ScalapayPaymentRequestContact { PhoneNumber = "3331234567" }).Result;
+        ScalapayOrderResponse order = await client.CreatePayByLinkOrder(50m, "DOC-2", Items(), new ScalapayPaymentRequestContact { PhoneNumber = "3331234567" });
         Assert.NotNull(order.CheckoutUrl);
-        client.VoidPayByLinkOrder(order.Token, null).Wait();
-        Assert.Equal("voided", client.GetInstoreOrder(order.Token).Result.Status);
-        Assert.Throws<AggregateException>(() => client.VoidPayByLinkOrder(order.Token, null).Wait());
+        await client.VoidPayByLinkOrder(order.Token, null);
+        Assert.Equal("voided", (await client.GetInstoreOrder(order.Token)).Status);
+        await Assert.ThrowsAsync<HttpRequestException>(() => client.VoidPayByLinkOrder(order.Token, null));
     }
 
     [Fact]
-    public void T1_ConfigurationTestTellsAcceptedFromRejectedKeys()
+    public async Task T1_ConfigurationTestTellsAcceptedFromRejectedKeys()
     {
-        ScalapayConfigurationTestResult good = new ScalapayClient("spay-key").TestInstoreConfiguration().Result;
+        ScalapayConfigurationTestResult good = await new ScalapayClient("spay-key").TestInstoreConfiguration();
         Assert.True(good.IsSuccessful && good.IsApiKeyVerified);
         Assert.Equal(404, good.HttpStatusCode);
 
-        ScalapayConfigurationTestResult bad = new ScalapayClient("wrong-key").TestInstoreConfiguration().Result;
+        ScalapayConfigurationTestResult bad = await new ScalapayClient("wrong-key").TestInstoreConfiguration();
         Assert.False(bad.IsSuccessful || bad.IsApiKeyVerified);
         Assert.Equal("Scalapay API key was rejected.", bad.Message);
     }
