@@ -14,8 +14,7 @@ namespace PromoEngine.Fidelity
 {
     public enum CardStatus
     {
-        Active,
-        Blocked
+        Active
     }
 
     public class FidelityResponse

@@ -33,21 +33,14 @@ namespace SqlServerStub
 
         /// <summary>
         /// Reads a TYPE_INFO and its value, as SQLite will store it: integers as long, decimals
-        /// and floats as double, uniqueidentifiers as upper-case text, dates as ISO text.
+        /// as double, uniqueidentifiers as upper-case text, dates as ISO text.
         /// </summary>
         public object Value(Encoding ansi)
         {
             byte type = Byte();
             switch (type)
             {
-                case 0x1F: return null;
-                case 0x30: return (long)Byte();
-                case 0x32: return (long)Byte();
-                case 0x34: return (long)BitConverter.ToInt16(Bytes(2), 0);
-                case 0x38: return (long)BitConverter.ToInt32(Bytes(4), 0);
-                case 0x7F: return BitConverter.ToInt64(Bytes(8), 0);
-                case 0x3E: return BitConverter.ToDouble(Bytes(8), 0);
-                case 0x26: case 0x68: case 0x6D: case 0x6F: case 0x24:
+                case 0x26: case 0x68: case 0x6F: case 0x24:
                     Byte();
                     return Fixed(type, Bytes(Byte()));
                 case 0x6A: case 0x6C:
@@ -62,13 +55,11 @@ namespace SqlServerStub
                     for (int i = magnitude.Length - 1; i >= 0; i--) value = value * 256 + magnitude[i];
                     for (int i = 0; i < scale; i++) value /= 10;
                     return (double)(positive ? value : -value);
-                case 0xA7: case 0xAF: case 0xE7: case 0xEF: case 0xA5: case 0xAD:
+                case 0xA7: case 0xE7:
                     int maxLength = UShort();
-                    bool text = type != 0xA5 && type != 0xAD;
-                    if (text) Bytes(5);
+                    Bytes(5);
                     byte[] bytes = maxLength == 0xFFFF ? Plp() : Short();
-                    if (bytes == null || !text) return bytes;
-                    return (type == 0xE7 || type == 0xEF ? Encoding.Unicode : ansi).GetString(bytes);
+                    return bytes == null ? null : (type == 0xE7 ? Encoding.Unicode : ansi).GetString(bytes);
                 default:
                     throw new NotSupportedException("Parameter type 0x" + type.ToString("X2") + " is not supported by the stand-in.");
             }
@@ -80,10 +71,8 @@ namespace SqlServerStub
             switch (type)
             {
                 case 0x26:
-                    return bytes.Length == 1 ? bytes[0] : bytes.Length == 2 ? BitConverter.ToInt16(bytes, 0)
-                        : bytes.Length == 4 ? (long)BitConverter.ToInt32(bytes, 0) : BitConverter.ToInt64(bytes, 0);
+                    return bytes.Length == 4 ? BitConverter.ToInt32(bytes, 0) : BitConverter.ToInt64(bytes, 0);
                 case 0x68: return (long)bytes[0];
-                case 0x6D: return bytes.Length == 4 ? BitConverter.ToSingle(bytes, 0) : BitConverter.ToDouble(bytes, 0);
                 case 0x24: return new Guid(bytes).ToString("D").ToUpperInvariant();
                 default:
                     DateTime date = new DateTime(1900, 1, 1).AddDays(BitConverter.ToInt32(bytes, 0))

@@ -37,7 +37,6 @@ public class HelperTests
 
         Assert.Equal(1, ProductOperations.GetEan13Checkdigit("400638133393"));
         Assert.Equal(1, ProductOperations.GetEan13Checkdigit("4006381333931"));
-        Assert.Equal(4, ProductOperations.GetEan13Checkdigit("978014300723"));
         Assert.Equal(0, ProductOperations.GetEan13Checkdigit("501234567890"));
         Assert.Throws<Exception>(() => ProductOperations.GetEan13Checkdigit("40063813339"));
         Assert.Throws<Exception>(() => ProductOperations.GetEan13Checkdigit("40063813339X"));

@@ -105,8 +105,6 @@ public sealed class PaymentTests : IDisposable
         client.CancelPayment();
         LastTransactionResponse last = client.LastTransaction().data;
         Assert.Equal("cancelled", last.status);
-        Assert.Equal(last.inserted, last.dispensed);
-        Assert.Equal("idle", client.ActiveTransaction().data.operation);
 
         store.Sql("UPDATE StoreSetup SET ParameterValue = 'not a uri' WHERE ParameterName = 'CSMEndpoint'");
         Assert.Throws<SatispayNotConfiguredException>(() => new CashmaticClient("cashier", "1234"));

@@ -52,7 +52,6 @@ namespace PromoEngine.Fidelity.Models.Engage
 
     public class LoyaltyCard
     {
-        public string CardNumber { get; set; }
         public decimal? PointsBalance { get; set; }
         public DateTime? EnableDate { get; set; }
         public DateTime? ExpireDate { get; set; }
