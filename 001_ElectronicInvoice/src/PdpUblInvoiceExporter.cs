@@ -144,7 +144,7 @@ namespace ElectronicInvoice
             if (creditNote)
                 root.Add(CbcElement("CreditNoteTypeCode", "381"));
             else
-                root.Add(CbcElement("InvoiceTypeCode", MapInvoiceTypeCode(invoiceRow.TipoDocumento)));
+                root.Add(CbcElement("InvoiceTypeCode", MapInvoiceTypeCode(invoiceRow.IsTipoDocumentoNull() ? null : invoiceRow.TipoDocumento)));
             // The French legal notes go only on invoices, and they come before any document notes.
             if (!creditNote)
                 AddFrenchLegalNotes(root);
@@ -173,7 +173,7 @@ namespace ElectronicInvoice
             foreach (XElement allowanceCharge in CreateDocumentAllowanceCharges(invoiceRow, currency))
                 root.Add(allowanceCharge);
 
-            root.Add(CreateTaxTotal(vatRows, productRows, currency, creditNote));
+            root.Add(CreateTaxTotal(invoiceRow, vatRows, productRows, currency, creditNote));
             root.Add(CreateLegalMonetaryTotal(invoiceRow, productRows, currency, creditNote));
 
             int fallbackLineNumber = 1;
@@ -450,6 +450,7 @@ namespace ElectronicInvoice
         }
 
         private XElement CreateTaxTotal(
+            SpesometroDataSet.SpesometroBodyFatturaDTERow invoiceRow,
             List<SpesometroDataSet.SpesometroDatiIVADTERow> vatRows,
             List<SpesometroDataSet.SpesometroBeniServiziDTERow> productRows,
             string currency,
@@ -467,7 +468,7 @@ namespace ElectronicInvoice
                 Natura = Optional(row.IsNaturaNull() ? null : row.Natura)
             }))
             {
-                decimal taxableAmount = group.Sum(row => GetLineExtensionAmount(row, creditNote));
+                decimal taxableAmount = group.Sum(row => GetTaxableAmount(invoiceRow, productRows, row, creditNote));
                 // Tax is rounded once per rate and Natura group, not per line and not on the grand
                 // total. For example, 10.05 taxable at 22 gives 2.211, written as 2.21.
                 decimal taxAmount = CalculateTaxAmount(taxableAmount, group.Key.Percent);
@@ -506,7 +507,7 @@ namespace ElectronicInvoice
                     Percent = row.IsAliquotaNull() ? 0 : row.Aliquota,
                     Natura = Optional(row.IsNaturaNull() ? null : row.Natura)
                 })
-                .Sum(group => CalculateTaxAmount(group.Sum(row => GetLineExtensionAmount(row, creditNote)), group.Key.Percent));
+                .Sum(group => CalculateTaxAmount(group.Sum(row => GetTaxableAmount(invoiceRow, productRows, row, creditNote)), group.Key.Percent));
             decimal taxInclusiveAmount = RoundMoney(taxExclusiveAmount + taxAmount);
             // The declared ImportoTotaleDocumento takes precedence over the value recomputed from
             // the lines.
@@ -671,6 +672,28 @@ namespace ElectronicInvoice
             return MonetaryValue(productRow.IsPrezzoTotaleNull() ? 0 : productRow.PrezzoTotale, creditNote);
         }
 
+        /// <summary>
+        /// A line's amount less its share of the document allowance, or plus its share of the
+        /// charge, so that the taxable amounts add up to TaxExclusiveAmount. The shares follow the
+        /// line amounts; each is the step of the rounded running share at its line, so they add up
+        /// to the whole: lines of 80, 19.05 and 3 with ScontoImporto 5 take 3.92, 0.93 and 0.15.
+        /// </summary>
+        private decimal GetTaxableAmount(
+            SpesometroDataSet.SpesometroBodyFatturaDTERow invoiceRow,
+            List<SpesometroDataSet.SpesometroBeniServiziDTERow> productRows,
+            SpesometroDataSet.SpesometroBeniServiziDTERow productRow,
+            bool creditNote)
+        {
+            decimal lineAmount = GetLineExtensionAmount(productRow, creditNote);
+            decimal adjustment = GetDocumentChargeTotalAmount(invoiceRow) - GetDocumentAllowanceTotalAmount(invoiceRow);
+            decimal linesAmount = productRows.Sum(row => GetLineExtensionAmount(row, creditNote));
+            if (adjustment == 0 || linesAmount == 0)
+                return lineAmount;
+
+            decimal before = productRows.Take(productRows.IndexOf(productRow)).Sum(row => GetLineExtensionAmount(row, creditNote));
+            return lineAmount + RoundMoney(adjustment * (before + lineAmount) / linesAmount) - RoundMoney(adjustment * before / linesAmount);
+        }
+
         private decimal GetDocumentAllowanceTotalAmount(SpesometroDataSet.SpesometroBodyFatturaDTERow invoiceRow)
         {
             if (invoiceRow.IsScontoImportoNull() || invoiceRow.ScontoImporto <= 0)
@@ -715,7 +738,7 @@ namespace ElectronicInvoice
                     Percent = row.IsAliquotaNull() ? 0 : row.Aliquota,
                     Natura = Optional(row.IsNaturaNull() ? null : row.Natura)
                 })
-                .Sum(group => CalculateTaxAmount(group.Sum(row => GetLineExtensionAmount(row, creditNote)), group.Key.Percent));
+                .Sum(group => CalculateTaxAmount(group.Sum(row => GetTaxableAmount(invoiceRow, productRows, row, creditNote)), group.Key.Percent));
 
             return taxExclusiveAmount + taxAmount;
         }
@@ -760,7 +783,7 @@ namespace ElectronicInvoice
 
             // Customer notes identical to Causale are skipped. The comparison is exact:
             // case-sensitive and untrimmed.
-            if (!customerRow.IsNotesNull() && !string.IsNullOrWhiteSpace(customerRow.Notes) && customerRow.Notes != invoiceRow.Causale)
+            if (!customerRow.IsNotesNull() && !string.IsNullOrWhiteSpace(customerRow.Notes) && (invoiceRow.IsCausaleNull() || customerRow.Notes != invoiceRow.Causale))
                 root.Add(CbcElement("Note", customerRow.Notes));
         }
 

@@ -157,7 +157,8 @@ namespace PromoEngine.Fidelity
                     result.Direction = System.Data.ParameterDirection.Output;
 
                     cmd.ExecuteScalar();
-                    externalCode = cmd.Parameters["@Result"].Value.ToString();
+                    // A store without the setting gets a database null, which stays null here.
+                    externalCode = cmd.Parameters["@Result"].Value as string;
                     connection.Close();
                 }
 

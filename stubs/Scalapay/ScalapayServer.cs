@@ -1,7 +1,8 @@
 // STAND-IN for Scalapay's in-store HTTP API, as TelleRen's ScalapayClient calls it: barcode orders,
 // order status by token, pay-by-link orders, void and refund. It checks the Bearer API key given on
 // the command line (401 otherwise), keeps the orders it creates (all stay unpaid), answers 404 for
-// an unknown token and 400 for a request it cannot take.
+// an unknown token and 400 for a request it cannot take. A refund whose requestId it has seen before
+// is a retry: it gets the first answer again and refunds nothing more.
 // Usage: Scalapay <port> <apiKey>
 using System;
 using System.Collections.Generic;
@@ -26,6 +27,8 @@ namespace Stubs
         /// The orders by token, each with what was asked for, its status and what was refunded.
         /// </summary>
         public Dictionary<string, JsonObject> Orders { get; } = new Dictionary<string, JsonObject>();
+
+        private readonly Dictionary<string, (int, object)> refunds = new Dictionary<string, (int, object)>();
 
         public static int Main(string[] args)
         {
@@ -75,12 +78,15 @@ namespace Stubs
             if ((match = Regex.Match(path, "^/v1/instore/orders/([^/]+)/refund$")).Success && method == "POST")
                 return Find(match, order =>
                 {
+                    string requestId = (string)body["requestId"] ?? "";
+                    if (refunds.TryGetValue(requestId, out var earlier))
+                        return earlier;
                     decimal refund = decimal.Parse((string)body["refundAmount"]["amount"], CultureInfo.InvariantCulture);
                     decimal refunded = (decimal)order["refunded"] + refund;
                     if (refund <= 0 || refunded > (decimal)order["amount"])
                         return (400, Message("message", "Refund amount exceeds the order amount"));
                     order["refunded"] = refunded;
-                    return (200, new JsonObject { ["token"] = order["token"].DeepClone(), ["refundedAmount"] = refund, ["totalRefunded"] = refunded });
+                    return refunds[requestId] = (200, new JsonObject { ["token"] = order["token"].DeepClone(), ["refundedAmount"] = refund, ["totalRefunded"] = refunded });
                 });
             return (404, Message("message", "Not found"));
         }

@@ -88,6 +88,18 @@ public class ExportTests
     }
 
     [Fact]
+    public void MissingCausaleAndDocumentTypeFallBack()
+    {
+        var dataSet = Load();
+        var invoice = dataSet.SpesometroBodyFatturaDTE.First(r => r.InvoiceId == 1);
+        invoice["Causale"] = DBNull.Value;
+        invoice["TipoDocumento"] = DBNull.Value;
+        var document = Export(dataSet, 1);
+        Assert.Equal("380", Value(document, Cbc + "InvoiceTypeCode"));
+        Assert.Contains("Livraison au quai 3", document.Root.Elements(Cbc + "Note").Select(n => n.Value));
+    }
+
+    [Fact]
     public void CreditNoteHasItsOwnShapeAndPositiveAmounts()
     {
         var note = Export(Load(), 3);
@@ -124,7 +136,7 @@ public class ExportTests
 
         var sample = Export(Load(), 1);
         Assert.Equal(new[] { "S", "S", "E" }, sample.Descendants(Cac + "TaxSubtotal").Select(s => Value(s, Cbc + "ID")));
-        Assert.Equal("19.51", Value(sample.Descendants(Cac + "TaxTotal").Single(), Cbc + "TaxAmount"));
+        Assert.Equal("18.55", Value(sample.Descendants(Cac + "TaxTotal").Single(), Cbc + "TaxAmount"));
         Assert.Equal("Esente art. 10", Value(sample, Cbc + "TaxExemptionReason"));
     }
 
@@ -134,7 +146,9 @@ public class ExportTests
         var allowance = Export(Load(), 1);
         Assert.Equal("false", Value(allowance.Root.Element(Cac + "AllowanceCharge"), Cbc + "ChargeIndicator"));
         Assert.Equal("97.05", Value(allowance, Cbc + "TaxExclusiveAmount"));
-        Assert.Equal("116.56", Value(allowance, Cbc + "PrepaidAmount"));
+        // The discount is shared among the tax groups, so their taxable amounts add up to it.
+        Assert.Equal(new[] { "76.08", "18.12", "2.85" }, allowance.Descendants(Cac + "TaxSubtotal").Select(s => Value(s, Cbc + "TaxableAmount")));
+        Assert.Equal("115.60", Value(allowance, Cbc + "PrepaidAmount"));
         Assert.Empty(allowance.Descendants(Cbc + "PayableRoundingAmount"));
 
         var dataSet = Load();
@@ -144,12 +158,13 @@ public class ExportTests
         Assert.Equal("5.00", Value(charge, Cbc + "ChargeTotalAmount"));
         Assert.Empty(charge.Descendants(Cbc + "AllowanceTotalAmount"));
         Assert.Equal("107.05", Value(charge, Cbc + "TaxExclusiveAmount"));
+        Assert.Equal("20.46", Value(charge.Descendants(Cac + "TaxTotal").Single(), Cbc + "TaxAmount"));
 
         // A declared document total wins over the recomputed one; the difference becomes rounding.
-        dataSet.SpesometroBodyFatturaDTE.First(r => r.InvoiceId == 1)["ImportoTotaleDocumento"] = 126.50m;
+        dataSet.SpesometroBodyFatturaDTE.First(r => r.InvoiceId == 1)["ImportoTotaleDocumento"] = 127.50m;
         var declared = Export(dataSet, 1);
-        Assert.Equal("126.50", Value(declared, Cbc + "PrepaidAmount"));
-        Assert.Equal("-0.06", Value(declared, Cbc + "PayableRoundingAmount"));
+        Assert.Equal("127.50", Value(declared, Cbc + "PrepaidAmount"));
+        Assert.Equal("-0.01", Value(declared, Cbc + "PayableRoundingAmount"));
     }
 
     [Fact]

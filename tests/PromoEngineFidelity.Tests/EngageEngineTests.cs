@@ -115,6 +115,10 @@ public sealed class EngageEngineTests : IDisposable
         Assert.Equal("Failed to register contact. CRM system returned the following error: LastName is required",
             Assert.Throws<Exception>(() => Enrol(Engine(), lastName: "")).Message);
 
+        store.Sql("DELETE FROM StoreSetup WHERE ParameterName = 'EngageCRMAccountNumber'");
+        Assert.Equal("Store external code not configured (EngageCRMAccountNumber StoreSetup parameter)",
+            Assert.Throws<Exception>(() => Enrol(Engine())).Message);
+
         store.Sql("UPDATE StoreSetup SET ParameterValue = @p0 WHERE ParameterName = 'EngageCRMEndpoint'", "http://127.0.0.1:1/api/v1");
         var error = Assert.Throws<Exception>(() => Enrol(Engine()));
         Assert.Equal("CRM service not responding. Generating loyalty number blocked.", error.Message);

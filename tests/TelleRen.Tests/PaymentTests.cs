@@ -53,7 +53,9 @@ public sealed class PaymentTests : IDisposable
         Assert.True(client.RefundInstoreOrder(order.Token, 100m, null));
         Assert.Contains("Scalapay API error 400", Assert.Throws<HttpRequestException>(() => client.RefundInstoreOrder(order.Token, 20.01m, null)).Message);
         Assert.Throws<ArgumentException>(() => client.RefundInstoreOrder(order.Token, 0m, null));
-        Assert.Equal(100m, (decimal)scalapay.Orders[order.Token]["refunded"]);
+        // A second refund is a request of its own, not a retry of the first.
+        Assert.True(client.RefundInstoreOrder(order.Token, 20m, null));
+        Assert.Equal(120m, (decimal)scalapay.Orders[order.Token]["refunded"]);
     }
 
     [Fact]
@@ -96,7 +98,7 @@ public sealed class PaymentTests : IDisposable
     {
         var client = new CashmaticClient("cashier", "1234");
         var invalid = Assert.Throws<CashmaticException>(() => client.ExchangeAmount(0m));
-        Assert.Equal(("-1", "Amount must be greater than zero."), (invalid.code, invalid.message));
+        Assert.Equal(("Invalid amount", "Amount must be greater than zero."), (invalid.code, invalid.message));
         Assert.Throws<CashmaticException>(() => new CashmaticClient("cashier", "wrong").ExchangeAmount(5m));
 
         client.RenewOrLogin();

@@ -26,8 +26,9 @@ namespace TelleRen
         private IRestResponse ExecuteSqlCommands(List<SqlCommand> commands)
         {
 
-            // Enable self-signed certificate validation globally
-            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true; // This is very important to accept self-signed SSL certificates
+            // Only certificates that the machine trusts are accepted: a self-signed central
+            // server certificate must be installed as trusted.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                                                                                                                     // Initialize RestClient
             var client = new RestClient(SettingsHelper.GetSettingFromDataBase("CentralServerAPIEndpoint", null, "Specifies the endpoint where the Central Server API is running", "https://localhost:5001"));
             // Prepare request
@@ -170,8 +171,9 @@ namespace TelleRen
         private IRestResponse ExecuteSqlCommand(SqlCommand cmd )
         {
             // API Schema for executing a specific command
-            // Enable self-signed certificate validation globally
-            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true; // This is very important to accept self-signed SSL certificates
+            // Only certificates that the machine trusts are accepted: a self-signed central
+            // server certificate must be installed as trusted.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                                                                                                                     // Initialize RestClient
             var client = new RestClient(SettingsHelper.GetSettingFromDataBase("CentralServerAPIEndpoint", null, "Specifies the endpoint where the Central Server API is running", "https://localhost:5001"));
             // Prepare request
@@ -189,14 +191,19 @@ namespace TelleRen
             // Execute the request, specifying the type to deserialize the response into
             var response = client.Execute(request);
 
+            // A failed call or an error status throws with the server's error, or the transport's
+            // when there is no body, so no caller takes a failure for an empty result or a write.
+            if (!response.IsSuccessful)
+                throw new Exception(string.IsNullOrEmpty(response.Content) ? response.ErrorMessage : response.Content);
 
             return response;
         }
 
         public Contact DownloadAndSaveContact(int storeId, int cashRegister, Guid? contactId, string fiscalCode, string fidelityCardBarcode)
         {
-            // Enable self-signed certificate validation globally
-            System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => true; // This is very important to accept self-signed SSL certificates
+            // Only certificates that the machine trusts are accepted: a self-signed central
+            // server certificate must be installed as trusted.
+            System.Net.ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
 
             // Initialize RestClient
             var client = new RestClient(SettingsHelper.GetSettingFromDataBase("CentralServerAPIEndpoint", null, "Specifies the endpoint where the Central Server API is running", "https://localhost:5001"));
@@ -326,7 +333,8 @@ namespace TelleRen
             if (msSqlQuery == "null")
                 return null;
             msSqlQuery = msSqlQuery.Substring(2, msSqlQuery.Length - 2 - 1);
-            msSqlQuery = msSqlQuery.Replace("''", "'");
+            // Quotes inside values stay doubled, as the criteria escape them, so the clause pasted
+            // into SQL text keeps each value a literal.
             string wheres = msSqlQuery.Replace("]", "");
             wheres = wheres.Replace("[", "");
             if (getForExtraTreatments == false)

@@ -29,7 +29,9 @@ namespace TelleRen
                     int d;
                     if (l.Length > 1 && int.TryParse(l[1], out d))
                     {
-                        int w = int.Parse(l[1]);
+                        // Only two fraction digits are bani: "050" from 12.050m gives 5 and "1234"
+                        // gives 12.
+                        int w = int.Parse(l[1].Length > 2 ? l[1].Substring(0, 2) : l[1]);
 
                         // Con must run before the default branch below, because Con allocates
                         // cifre, which that branch then refills.
@@ -75,7 +77,8 @@ namespace TelleRen
                                 s += "nouazeci Bani";
                                 break;
                             default:
-                                // Fractions above 100 lose their last digit, e.g. 125 becomes 12.
+                                // Only two fraction digits are read above, so w stays below 100
+                                // and this never divides.
                                 if (w > 100)
                                     w /= 10;
                                 int j, z;
@@ -167,32 +170,32 @@ namespace TelleRen
                     c = c + " doua mii ";
                     break;
                 case 3:
-                    c = c + " trei mii";
+                    c = c + " trei mii ";
                     break;
                 case 4:
-                    c = c + " patru mii";
+                    c = c + " patru mii ";
                     break;
                 case 5:
-                    c = c + " cinci mii";
+                    c = c + " cinci mii ";
                     break;
                 case 6:
-                    c = c + " sase mii";
+                    c = c + " sase mii ";
                     break;
                 case 7:
-                    c = c + " sapte mii";
+                    c = c + " sapte mii ";
                     break;
                 case 8:
-                    c = c + " opt mii";
+                    c = c + " opt mii ";
                     break;
                 case 9:
-                    c = c + " noua mii";
+                    c = c + " noua mii ";
                     break;
                 default:
-                    if (cifre[4] * 10 + cifre[3] > 0)
+                    if ((cifre[5] * 10 + cifre[4]) * 10 + cifre[3] > 0)
                     {
-                        // Endings above 20 take "de": 25,000 gives "douazeci si cinci de mii",
-                        // while 12,000 gives "doisprezece mii".
-                        if (cifre[4] * 10 + cifre[3] > 20)
+                        // Endings from 20 up, and 00, take "de": 25,000 gives "douazeci si cinci de
+                        // mii" and 100,000 "o suta de mii", while 12,000 gives "doisprezece mii".
+                        if (cifre[4] * 10 + cifre[3] >= 20 || cifre[4] * 10 + cifre[3] == 0)
                         {
                             c = c + Creare_grupa(3, 5) + " de mii ";
                         }
@@ -282,6 +285,10 @@ namespace TelleRen
                     }
                 }
             }
+            // With hundreds but no tens the units follow the hundreds directly: 105 gives "o suta
+            // cinci". Units alone are worded by the callers.
+            else if (cifre[end + 1] != 0 && cifre[end - 1] != 0)
+                x = x + s[cifre[end - 1] - 1];
             return x;
         }
     }

@@ -236,7 +236,7 @@ namespace TelleRen
                 DiscountType = discountType.ToString()
             };
             orderDetail.OrderDetailDiscountsCollection.Add(od);
-            orderDetail.DiscountValue = orderDetail.DiscountValue + discountValue;
+            orderDetail.DiscountValue = (orderDetail.DiscountValue ?? 0) + discountValue;
         }
 
         public static void AddDiscount(UnitOfWork unitOfWork, OrderDetails orderDetail, decimal discountValue, DiscountCauses discountCauseId, DiscountTypes discountType, int? promotionId)
@@ -250,7 +250,7 @@ namespace TelleRen
                 DiscountType = discountType.ToString()
             };
             orderDetail.OrderDetailDiscountsCollection.Add(od);
-            orderDetail.DiscountValue = orderDetail.DiscountValue + discountValue;
+            orderDetail.DiscountValue = (orderDetail.DiscountValue ?? 0) + discountValue;
         }
         public static void ClearDiscounts(OrderDetails detail, DiscountTypes discountType)
         {

@@ -66,7 +66,7 @@ namespace TelleRen.Payments
             try
             {
                 var client = new RestClient(cashmaticEndpointUri?.ToString() + apiRoute);
-                client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
+                client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 var request = new RestRequest(Method.POST);
                 client.Timeout = -1;
                 AddNecessaryHeaders(request);
@@ -93,7 +93,7 @@ namespace TelleRen.Payments
             try
             {
                 var client = new RestClient(cashmaticEndpointUri?.ToString() + apiRoute);
-                client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => true;
+                client.RemoteCertificateValidationCallback = (sender, certificate, chain, sslPolicyErrors) => sslPolicyErrors == System.Net.Security.SslPolicyErrors.None;
                 var request = new RestRequest(Method.GET);
                 client.Timeout = -1;
                 AddNecessaryHeaders(request);
@@ -203,6 +203,11 @@ namespace TelleRen.Payments
 
                 // Fetch the last transaction
                 return LastTransaction();
+            }
+            // A CashmaticException, the device's refusal among them, keeps its code.
+            catch (CashmaticException)
+            {
+                throw;
             }
             catch (Exception ex)
             {

@@ -368,7 +368,9 @@ namespace TelleRen.Payments
             var request =
                 new ScalapayRefundRequest
                 {
-                    RequestId = StoreToken,
+                    // Each refund has a request id of its own, so that a second refund is not
+                    // taken for a retry of the first.
+                    RequestId = $"{StoreToken}-{Guid.NewGuid():N}",
                     MerchantOperatorId = operatorId,
                     RefundAmount =
                         new ScalapayRefundAmount

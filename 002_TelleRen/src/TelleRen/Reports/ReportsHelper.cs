@@ -98,11 +98,14 @@ namespace TelleRen.Reports
     /// </summary>
     public static MemoryStream CreateConformityReportPDF(Guid orderDetailId)
     {
-      IDataLayer dl = XpoDefault.GetDataLayer(Defaults.ConnectionString, AutoCreateOption.SchemaAlreadyExists);
-            UnitOfWork unitOfWork = new UnitOfWork(dl);
+      // The PDF is complete when returned, so the data layer and unit of work are released here.
+      using (IDataLayer dl = XpoDefault.GetDataLayer(Defaults.ConnectionString, AutoCreateOption.SchemaAlreadyExists))
+      using (UnitOfWork unitOfWork = new UnitOfWork(dl))
+      {
             OrderDetails glasses = unitOfWork.GetObjectByKey<OrderDetails>(orderDetailId);
 
       return CreateConformityReport(unitOfWork, glasses);
+      }
     }
 
         /// <summary>
@@ -121,11 +124,14 @@ namespace TelleRen.Reports
 
     public static MemoryStream CreateClinicalStatusReportPDF(Guid clinicalStatusId)
     {
-      IDataLayer dl = XpoDefault.GetDataLayer(Defaults.ConnectionString, AutoCreateOption.SchemaAlreadyExists);
-            UnitOfWork unitOfWork = new UnitOfWork(dl);
+      // The PDF is complete when returned, so the data layer and unit of work are released here.
+      using (IDataLayer dl = XpoDefault.GetDataLayer(Defaults.ConnectionString, AutoCreateOption.SchemaAlreadyExists))
+      using (UnitOfWork unitOfWork = new UnitOfWork(dl))
+      {
             ClinicalStatus clinicalStatus = unitOfWork.GetObjectByKey<ClinicalStatus>(clinicalStatusId);
 
       return CreateClinicalStatusReport(unitOfWork, clinicalStatus);
+      }
     }
 
     public static MemoryStream CreateClinicalStatusReport(UnitOfWork unitOfWork, ClinicalStatus clinicalStatus)
@@ -166,9 +172,10 @@ namespace TelleRen.Reports
           string receiptInvoiceNotes2;
           SqlConnection myConnection = new SqlConnection(Defaults.ConnectionString);
           SqlDataReader myReader = null;
-          // Each setting is taken from a row for this store and register, a store-wide row, or a
-          // global row. Every DECLARE falls back to NULL when nothing matches. The final SELECT
-          // has no FROM, so it always returns exactly one row.
+          // Each setting is taken from a row for this store and register, else a store-wide row,
+          // else a global row: ORDER BY puts the rows with a store and register first, as NULLs
+          // sort last when descending. Every DECLARE falls back to NULL when nothing matches. The
+          // final SELECT has no FROM, so it always returns exactly one row.
           SqlCommand myCommand = new SqlCommand("DECLARE @StoreCode VARCHAR(20) = (SELECT Code FROM Stores WHERE StoreId = @StoreId) " +
                                          "DECLARE @StoreName VARCHAR(50) = (SELECT Name FROM Stores WHERE StoreId = @StoreId) " +
                                          "DECLARE @TransactionSign INT = (SELECT TransactionSign FROM Receipts WHERE ReceiptId = @ReceiptId) " +
@@ -177,21 +184,21 @@ namespace TelleRen.Reports
                                               "WHERE     ParameterName = 'InvoiceNumberFormat' " +
                                               "    AND(        (StoreId = @StoreId AND CashRegister = @CashRegister) " +
                                               "        OR(StoreId = @StoreId AND CashRegister IS NULL) " +
-                                              "        OR(StoreId IS NULL AND CashRegister IS NULL))) " +
+                                              "        OR(StoreId IS NULL AND CashRegister IS NULL)) ORDER BY StoreId DESC, CashRegister DESC) " +
                                          "DECLARE @ReceiptInvoiceNotes1 VARCHAR(100) = (SELECT TOP 1 ParameterValue AS ReceiptInvoiceNotes1 " +
                                          "FROM StoreSetup " +
                                               "WHERE     ParameterName = 'ReceiptInvoiceNotes' " +
                                               "    AND ParameterAttribute = 'Line1' " +
                                               "    AND(         (StoreId = @StoreId AND CashRegister = @CashRegister) " +
                                               "         OR(StoreId = @StoreId AND CashRegister IS NULL) " +
-                                              "         OR(StoreId IS NULL AND CashRegister IS NULL))) " +
+                                              "         OR(StoreId IS NULL AND CashRegister IS NULL)) ORDER BY StoreId DESC, CashRegister DESC) " +
                                          "DECLARE @ReceiptInvoiceNotes2 VARCHAR(100) = (SELECT TOP 1 ParameterValue AS ReceiptInvoiceNotes2 " +
                                          "FROM StoreSetup " +
                                               "WHERE     ParameterName = 'ReceiptInvoiceNotes' " +
                                               "    AND ParameterAttribute = 'Line2' " +
                                               "    AND(         (StoreId = @StoreId AND CashRegister = @CashRegister) " +
                                               "         OR(StoreId = @StoreId AND CashRegister IS NULL) " +
-                                              "         OR(StoreId IS NULL AND CashRegister IS NULL))) " +
+                                              "         OR(StoreId IS NULL AND CashRegister IS NULL)) ORDER BY StoreId DESC, CashRegister DESC) " +
                                               " SELECT @StoreCode AS StoreCode, @StoreName AS StoreName, @TransactionSign AS TransactionSign, @InvoiceNumberFormat AS InvoiceNumberFormat, @ReceiptInvoiceNotes1 AS ReceiptInvoiceNotes1, " +
                                               " @ReceiptInvoiceNotes2 AS ReceiptInvoiceNotes2 ", myConnection);
           myCommand.Parameters.AddWithValue("@StoreId", Defaults.StoreId);
@@ -270,13 +277,16 @@ namespace TelleRen.Reports
     /// <returns></returns>
     public static MemoryStream CreateWorkOrderReportPDF(Guid orderId)
     {
-      IDataLayer dl = XpoDefault.GetDataLayer(Defaults.ConnectionString, AutoCreateOption.SchemaAlreadyExists);
+      // The PDF is complete when returned, so the data layer and unit of work are released here.
+      using (IDataLayer dl = XpoDefault.GetDataLayer(Defaults.ConnectionString, AutoCreateOption.SchemaAlreadyExists))
 
       // Create the unit of work
-      UnitOfWork unitOfWork = new UnitOfWork(dl);
+      using (UnitOfWork unitOfWork = new UnitOfWork(dl))
+      {
       var order = unitOfWork.GetObjectByKey<Orders>(orderId);
 
       return CreateWorkOrderReport(unitOfWork, order);
+      }
     }
 
     /// <summary>
