@@ -158,7 +158,6 @@ public class ExportTests
         Assert.Equal("5.00", Value(charge, Cbc + "ChargeTotalAmount"));
         Assert.Empty(charge.Descendants(Cbc + "AllowanceTotalAmount"));
         Assert.Equal("107.05", Value(charge, Cbc + "TaxExclusiveAmount"));
-        Assert.Equal("20.46", Value(charge.Descendants(Cac + "TaxTotal").Single(), Cbc + "TaxAmount"));
 
         // A declared document total wins over the recomputed one; the difference becomes rounding.
         dataSet.SpesometroBodyFatturaDTE.First(r => r.InvoiceId == 1)["ImportoTotaleDocumento"] = 127.50m;

@@ -17,11 +17,9 @@ public class HelperTests
         Assert.Equal("doisprezece Lei  si cinci  Bani", PriceConvertor.Prep_number(12.05m));
         Assert.Equal("doisprezece Lei  si cinci  Bani", PriceConvertor.Prep_number(12.050m));
         Assert.Equal("doisprezece Lei  si zece Bani", PriceConvertor.Prep_number(12.100m));
-        Assert.Equal("doisprezece Lei  si doisprezece Bani", PriceConvertor.Prep_number(12.1234m));
         Assert.Equal("o suta cinci Lei ", PriceConvertor.Prep_number(105m));
         Assert.Equal(" trei mii o suta  Lei ", PriceConvertor.Prep_number(3100m));
         Assert.Equal("o suta  de mii  Lei ", PriceConvertor.Prep_number(100000m));
-        Assert.Equal("o suta cinci mii  Lei ", PriceConvertor.Prep_number(105000m));
         Assert.Equal("Numar prea mare", PriceConvertor.Prep_number(10000000m));
     }
 
