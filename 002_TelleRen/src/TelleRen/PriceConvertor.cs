@@ -132,31 +132,31 @@ namespace TelleRen
             switch (cifre[7] * 10 + cifre[6])
             {
                 case 1:
-                    c = c = " un milion ";
+                    c = " un milion ";
                     break;
                 case 2:
-                    c = c = " doua milioane ";
+                    c = " doua milioane ";
                     break;
                 case 3:
-                    c = c = " trei milioane ";
+                    c = " trei milioane ";
                     break;
                 case 4:
-                    c = c = " patru milioane ";
+                    c = " patru milioane ";
                     break;
                 case 5:
-                    c = c = " cinci milioane ";
+                    c = " cinci milioane ";
                     break;
                 case 6:
-                    c = c = " sase milioane ";
+                    c = " sase milioane ";
                     break;
                 case 7:
-                    c = c = " sapte milioane ";
+                    c = " sapte milioane ";
                     break;
                 case 8:
-                    c = c = " opt milioane ";
+                    c = " opt milioane ";
                     break;
                 case 9:
-                    c = c = " noua milioane ";
+                    c = " noua milioane ";
                     break;
             }
             // Thousands from 1 to 9 use fixed words; any other thousands group is worded by

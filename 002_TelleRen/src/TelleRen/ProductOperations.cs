@@ -51,7 +51,7 @@ namespace TelleRen
             // of 47 gives 3.
             for (int i = 11; i >= 0; i--)
             {
-                int number = data[i] - 48; //ASCII: '0' = 48
+                int number = data[i] - '0';
                 if ((i & 1) == 1)
                     sum += number * 3;
                 else
