@@ -50,7 +50,7 @@ public sealed class EngageEngineTests : IDisposable
     }
 
     [Fact]
-    public void F1_EnrolsAVirtualCardThroughTheCrm()
+    public void EnrolsAVirtualCardThroughTheCrm()
     {
         FidelityResponse card = Enrol(Engine());
 
@@ -65,7 +65,7 @@ public sealed class EngageEngineTests : IDisposable
     }
 
     [Fact]
-    public void F2_CardInfoFollowsTheBarcodeToTheCrmContact()
+    public void CardInfoFollowsTheBarcodeToTheCrmContact()
     {
         var engine = Engine();
         FidelityResponse card = Enrol(engine);
@@ -78,7 +78,7 @@ public sealed class EngageEngineTests : IDisposable
     }
 
     [Fact]
-    public void F3_RedemptionRulesOfTheCardTypeReachedWithThePointsLeft()
+    public void RedemptionRulesOfTheCardTypeReachedWithThePointsLeft()
     {
         var engine = Engine();
         Record("00105814", Guid.NewGuid().ToString());
@@ -91,7 +91,7 @@ public sealed class EngageEngineTests : IDisposable
     }
 
     [Fact]
-    public void F4_SettingsAreReadFromTheStoreAndMissingOnesStoredWithTheirDefault()
+    public void SettingsAreReadFromTheStoreAndMissingOnesStoredWithTheirDefault()
     {
         // A global endpoint that leads nowhere loses against the store's own.
         store.Setting(null, "EngageCRMEndpoint", null, "http://127.0.0.1:1/api/v1");

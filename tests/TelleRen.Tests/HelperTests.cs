@@ -6,7 +6,7 @@ using Xunit;
 public class HelperTests
 {
     [Fact]
-    public void T4_AmountsInRomanianWords()
+    public void AmountsInRomanianWords()
     {
         CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
         Assert.Equal("zero", PriceConvertor.Prep_number(0m));
@@ -24,7 +24,7 @@ public class HelperTests
     }
 
     [Fact]
-    public void T5_Rounding()
+    public void Rounding()
     {
         Assert.Equal(12.35m, Rounder.RoundToNearestDown(12.37m));
         Assert.Equal(12.40m, Rounder.FullRound(12.375m));
@@ -33,7 +33,7 @@ public class HelperTests
     }
 
     [Fact]
-    public void T6_ProductCodes()
+    public void ProductCodes()
     {
         Assert.Equal("0010", ProductOperations.Base10ToBase36(36));
         Assert.Equal("000-", ProductOperations.Base10ToBase36(24));
@@ -48,7 +48,7 @@ public class HelperTests
     }
 
     [Fact]
-    public void T7_PrivacyReportIsItsOwnSingleRow()
+    public void PrivacyReportIsItsOwnSingleRow()
     {
         var data = new PrivacyReportData(new PrivacyInformations { firstName = "Ion", streetNo = "12B", city = "Cluj" });
         Assert.Same(data, Assert.Single(data));

@@ -39,7 +39,7 @@ public sealed class PaymentTests : IDisposable
     static List<ScalapayItem> Items() => new List<ScalapayItem> { new ScalapayItem { Name = "Sunglasses", Quantity = 1, Price = 120m, Cashier = "Op 7" } };
 
     [Fact]
-    public async Task T1_BarcodeOrderStatusAndRefund()
+    public async Task BarcodeOrderStatusAndRefund()
     {
         var client = new ScalapayClient("spay-key");
         ScalapayOrderResponse order = await client.CreateBarcodeOrder("SCALA-1", 120m, "DOC-1", Items());
@@ -59,7 +59,7 @@ public sealed class PaymentTests : IDisposable
     }
 
     [Fact]
-    public async Task T1_PayByLinkOrderNeedsAContactAndCanBeVoided()
+    public async Task PayByLinkOrderNeedsAContactAndCanBeVoided()
     {
         var client = new ScalapayClient("spay-key");
         await Assert.ThrowsAsync<ArgumentException>(() => client.CreatePayByLinkOrder(50m, "DOC-2", Items(), new ScalapayPaymentRequestContact()));
@@ -73,7 +73,7 @@ public sealed class PaymentTests : IDisposable
     }
 
     [Fact]
-    public async Task T1_ConfigurationTestTellsAcceptedFromRejectedKeys()
+    public async Task ConfigurationTestTellsAcceptedFromRejectedKeys()
     {
         ScalapayConfigurationTestResult good = await new ScalapayClient("spay-key").TestInstoreConfiguration();
         Assert.True(good.IsSuccessful && good.IsApiKeyVerified);
@@ -85,7 +85,7 @@ public sealed class PaymentTests : IDisposable
     }
 
     [Fact]
-    public void T2_CashPaymentWaitsForTheCashAndReturnsTheTransaction()
+    public void CashPaymentWaitsForTheCashAndReturnsTheTransaction()
     {
         CashmaticResponseContent<LastTransactionResponse> result = new CashmaticClient("cashier", "1234").ExchangeAmount(12.55m);
         Assert.Equal("0", result.code);
@@ -94,7 +94,7 @@ public sealed class PaymentTests : IDisposable
     }
 
     [Fact]
-    public void T2_InvalidAmountRefusedLoginAndCancel()
+    public void InvalidAmountRefusedLoginAndCancel()
     {
         var client = new CashmaticClient("cashier", "1234");
         var invalid = Assert.Throws<CashmaticException>(() => client.ExchangeAmount(0m));
@@ -113,7 +113,7 @@ public sealed class PaymentTests : IDisposable
     }
 
     [Fact]
-    public void T3_StoreSettingWinsOverGlobalAndMissingOnesGetTheirDefault()
+    public void StoreSettingWinsOverGlobalAndMissingOnesGetTheirDefault()
     {
         store.Setting(null, "ReceiptFooter", "Line1", "global");
         Assert.Equal("global", SettingsHelper.GetSettingFromDataBase("ReceiptFooter", "Line1", "", "default"));
