@@ -180,8 +180,7 @@ namespace ElectronicInvoice
             foreach (SpesometroDataSet.SpesometroBeniServiziDTERow productRow in productRows.OrderBy(row => row.IsNumeroLineaNull() ? int.MaxValue : row.NumeroLinea))
                 root.Add(CreateDocumentLine(productRow, currency, creditNote, fallbackLineNumber++));
 
-            XDocument document = new XDocument(new XDeclaration("1.0", "utf-8", null), root);
-            return document;
+            return new XDocument(new XDeclaration("1.0", "utf-8", null), root);
         }
 
         private XElement CreateAccountingSupplierParty()
@@ -816,11 +815,9 @@ namespace ElectronicInvoice
         private string CreateLineNote(SpesometroDataSet.SpesometroBeniServiziDTERow productRow)
         {
             // Passing null as the second value turns an empty join into null and trims the result.
-            string extraNote = FirstNonEmpty(
+            return FirstNonEmpty(
                 string.Join("; ", CreateLineNotes(productRow).Where(note => !string.IsNullOrWhiteSpace(note)).ToArray()),
                 null);
-
-            return extraNote;
         }
 
         private IEnumerable<string> CreateLineNotes(SpesometroDataSet.SpesometroBeniServiziDTERow productRow)
@@ -978,7 +975,7 @@ namespace ElectronicInvoice
             return countryCode + code;
         }
 
-        private static string GetEstablishmentIdentifier(System.Data.DataRow row)
+        private static string GetEstablishmentIdentifier(DataRow row)
         {
             // Spaces, hyphens, dots and slashes are removed and the value is uppercased. For
             // example, "123 456-789" becomes "123456789".
@@ -1003,7 +1000,7 @@ namespace ElectronicInvoice
             return GetRowString(invoiceRow, columnName);
         }
 
-        private static string GetRowString(System.Data.DataRow row, string columnName)
+        private static string GetRowString(DataRow row, string columnName)
         {
             // A column missing from the table returns null instead of throwing, so optional
             // columns may be absent from the dataset.
