@@ -12,7 +12,7 @@ namespace TelleRen.Payments
 
         private string bearerToken { get; set; }
 
-        public Uri cashmaticEndpointUri = null;
+        public Uri cashmaticEndpointUri;
 
         public CashmaticClient(string username, string password)
         {
@@ -23,7 +23,6 @@ namespace TelleRen.Payments
 
         private static Uri GetCashmaticUri()
         {
-            Uri cashmaticEndpointUri = null;
             string cashmaticSetting = SettingsHelper.GetSettingFromDataBase(
                 "CSMEndpoint",
                 "CSMTUri",
@@ -33,8 +32,7 @@ namespace TelleRen.Payments
 
             try
             {
-                cashmaticEndpointUri = new Uri(cashmaticSetting + "/api");
-                return cashmaticEndpointUri;
+                return new Uri(cashmaticSetting + "/api");
             }
             catch (Exception ex)
             {
@@ -76,8 +74,7 @@ namespace TelleRen.Payments
 
                 if (response.IsSuccessful)
                 {
-                    var result = JsonConvert.DeserializeObject<T>(response.Content);
-                    return result;
+                    return JsonConvert.DeserializeObject<T>(response.Content);
                 }
 
                 return default(T);
@@ -102,8 +99,7 @@ namespace TelleRen.Payments
 
                 if (response.IsSuccessful)
                 {
-                    var result = JsonConvert.DeserializeObject<T>(response.Content);
-                    return result;
+                    return JsonConvert.DeserializeObject<T>(response.Content);
                 }
 
                 return default(T);

@@ -382,13 +382,12 @@ namespace TelleRen.Payments
                         }
                 };
 
-            var response =
-                this.PostSync<object>(
-                    "/v1/instore/orders/" +
-                    Uri.EscapeDataString(token) +
-                    "/refund",
-                    request,
-                    cancellationToken);
+            this.PostSync<object>(
+                "/v1/instore/orders/" +
+                Uri.EscapeDataString(token) +
+                "/refund",
+                request,
+                cancellationToken);
 
             return true;
         }
