@@ -94,7 +94,7 @@ namespace PromoEngine.Fidelity
                 if (!IsStoreOnline(RemoteConnectionString)) throw new Exception("Store is offline. Cannot register contact.");
                 LoyaltyResponse generatedNumberResponse = null;
 
-                string generatedLoyaltyCardNumber = null;
+                string existingCardBarcode = null;
                 int maxAttempts = 10;
 
                 // Asks the CRM for a number and checks it against the local FidelityCards table.
@@ -120,14 +120,12 @@ namespace PromoEngine.Fidelity
                         command.Parameters.AddWithValue("@CardBarcode", generatedNumberResponse.Item);
                         // ExecuteScalar gives null when no row matches, and "as string" keeps it
                         // null. So null here means the generated number is free.
-                        generatedLoyaltyCardNumber = command.ExecuteScalar() as string;
+                        existingCardBarcode = command.ExecuteScalar() as string;
                         connection.Close();
                     }
 
-                    // This variable holds the matching local barcode, not the new number. The
-                    // number actually used later is generatedNumberResponse.Item from the last
-                    // attempt.
-                    if (string.IsNullOrEmpty(generatedLoyaltyCardNumber)) { break; }
+                    // The number used later is generatedNumberResponse.Item from the last attempt.
+                    if (string.IsNullOrEmpty(existingCardBarcode)) { break; }
                     else if (i == maxAttempts) { throw new Exception(String.Format("Generated card number already exists after {0} attempts.", maxAttempts)); }
                 }
 
@@ -197,7 +195,7 @@ namespace PromoEngine.Fidelity
                 };
 
                 LogHandling.LogMessageToDisk("Starting contact registration.");
-                PromoEngine.Fidelity.Models.Engage.GetDradarenContactResponse response;
+                GetDradarenContactResponse response;
                 try { response = _apiClient.RegisterContact(newContact); } catch (Exception ex) { throw new Exception("CRM service not responding. Registration blocked.", ex); }
 
                 if (response.IsSuccessful == false) throw new Exception("Failed to register contact. CRM system returned the following error: " + response.ErrorMessage);
@@ -206,12 +204,12 @@ namespace PromoEngine.Fidelity
 
                 // The card with the highest points balance supplies the points. A contact with no
                 // cards gets 0 for both available and total points.
-                PromoEngine.Fidelity.Models.Engage.LoyaltyCard card = response.Item.LoyaltyCards.ToList().OrderByDescending(x => x.PointsBalance).FirstOrDefault();
+                LoyaltyCard card = response.Item.LoyaltyCards.ToList().OrderByDescending(x => x.PointsBalance).FirstOrDefault();
                 // The expiry date comes from a separate pick. It is the card with the soonest
                 // expiry that is already enabled, or has no enable date, and has not yet expired.
                 // For example, with active cards expiring in two months and in one year, the
                 // two-month date is returned. If no card qualifies, the date is null.
-                PromoEngine.Fidelity.Models.Engage.LoyaltyCard cardWithExpireDate = response.Item.LoyaltyCards.ToList().Where(x => ((x.EnableDate == null || x.EnableDate <= DateTime.Now) && x.ExpireDate > DateTime.Now)).OrderBy(x => x.ExpireDate).FirstOrDefault();
+                LoyaltyCard cardWithExpireDate = response.Item.LoyaltyCards.ToList().Where(x => ((x.EnableDate == null || x.EnableDate <= DateTime.Now) && x.ExpireDate > DateTime.Now)).OrderBy(x => x.ExpireDate).FirstOrDefault();
                 var expireDate = cardWithExpireDate?.ExpireDate;
 
                 // ContactId must be a Guid string, or Guid.Parse throws and the failure goes
@@ -277,7 +275,7 @@ namespace PromoEngine.Fidelity
             }
             catch (Exception ex)
             {
-                LogHandling.LogMessageToDisk(("Store offline: " + ex.Message));
+                LogHandling.LogMessageToDisk("Store offline: " + ex.Message);
                 return false;
             }
         }
@@ -316,14 +314,14 @@ namespace PromoEngine.Fidelity
 
                 var payload = new { ContactId = contactId };
 
-                PromoEngine.Fidelity.Models.Engage.GetDradarenContactResponse restResponse = _apiClient.GetCardInfo(payload);
+                GetDradarenContactResponse restResponse = _apiClient.GetCardInfo(payload);
 
                 if (restResponse.IsSuccessful == false) throw new Exception("Cannot load contact, the CRM system returned error: " + restResponse.ErrorMessage);
 
                 // Points and expiry use the same selection rules as in GetVirtualCard.
-                PromoEngine.Fidelity.Models.Engage.LoyaltyCard card = restResponse.Item.LoyaltyCards.ToList().OrderByDescending(x => x.PointsBalance).FirstOrDefault();
+                LoyaltyCard card = restResponse.Item.LoyaltyCards.ToList().OrderByDescending(x => x.PointsBalance).FirstOrDefault();
 
-                PromoEngine.Fidelity.Models.Engage.LoyaltyCard cardWithExpireDate = restResponse.Item.LoyaltyCards.ToList().Where(x => ((x.EnableDate == null || x.EnableDate <= DateTime.Now) && x.ExpireDate > DateTime.Now)).OrderBy(x=>x.ExpireDate).FirstOrDefault();
+                LoyaltyCard cardWithExpireDate = restResponse.Item.LoyaltyCards.ToList().Where(x => ((x.EnableDate == null || x.EnableDate <= DateTime.Now) && x.ExpireDate > DateTime.Now)).OrderBy(x=>x.ExpireDate).FirstOrDefault();
                 var expireDate = cardWithExpireDate?.ExpireDate;
 
                 return new FidelityResponse()
