@@ -23,7 +23,7 @@ namespace TelleRen
         /// <param name="unitOfWork"></param>
         /// <param name="discountCause"></param>
         /// <param name="discountType"></param>
-        public static void ApplyPromotionByEngine(PromoEngine.Engine engine, Orders order, UnitOfWork unitOfWork, DiscountCauses discountCause, PromotionsHelper.DiscountTypes discountType)
+        public static void ApplyPromotionByEngine(PromoEngine.Engine engine, Orders order, UnitOfWork unitOfWork, DiscountCauses discountCause, DiscountTypes discountType)
         {
             // Clears the given type and voucher discounts first; AddDiscount adds to
             // DiscountValue, so a rerun would otherwise stack them.
@@ -135,17 +135,17 @@ namespace TelleRen
         public static PaybackCard GetContactPaybackCard(Orders order)
         {
             // Uses the first fidelity card only; returns null when there is no contact or no card.
-            PaybackCard od = null;
+            PaybackCard paybackCard = null;
             if (order.CreateContactId != null && order.CreateContactId.FidelityCardsCollection.Count > 0)
             {
                 FidelityCards fc = order.CreateContactId.FidelityCardsCollection[0];
 
-               od = new PaybackCard(fc.CardBarcode, "");
+               paybackCard = new PaybackCard(fc.CardBarcode, "");
             }
-            return od;
+            return paybackCard;
         }
 
-        public static void ApplyPromotionByEngine(PromoEngine.Engine engine, Orders order, XPCollection<OrderDetails> orderDetails, UnitOfWork unitOfWork, DiscountCauses discountCause, PromotionsHelper.DiscountTypes discountType)
+        public static void ApplyPromotionByEngine(PromoEngine.Engine engine, Orders order, XPCollection<OrderDetails> orderDetails, UnitOfWork unitOfWork, DiscountCauses discountCause, DiscountTypes discountType)
         {
             // Only an explicit false returns here; a null value goes on.
             if (order.IsVoucherCumulative == false)
@@ -239,14 +239,14 @@ namespace TelleRen
             orderDetail.DiscountValue = (orderDetail.DiscountValue ?? 0) + discountValue;
         }
 
-        public static void AddDiscount(UnitOfWork unitOfWork, OrderDetails orderDetail, decimal discountValue, DiscountCauses discountCauseId, DiscountTypes discountType, int? promotionId)
+        public static void AddDiscount(UnitOfWork unitOfWork, OrderDetails orderDetail, decimal discountValue, DiscountCauses discountCause, DiscountTypes discountType, int? promotionId)
         {
             OrderDetailDiscounts od = new OrderDetailDiscounts(unitOfWork)
             {
                 DiscountValue = discountValue,
                 PromotionId = promotionId,
                 OrderDetailId = orderDetail,
-                DiscountCauseId = discountCauseId,
+                DiscountCauseId = discountCause,
                 DiscountType = discountType.ToString()
             };
             orderDetail.OrderDetailDiscountsCollection.Add(od);
