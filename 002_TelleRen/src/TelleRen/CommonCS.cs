@@ -15,7 +15,6 @@ using System.Linq;
 using System.Net;
 using Newtonsoft.Json.Linq;
 using System.Drawing.Imaging;
-using System.Drawing.Imaging;
 using RestSharp;
 using Newtonsoft.Json;
 
@@ -220,9 +219,9 @@ namespace TelleRen
             if (contactId != null)
                 request.AddQueryParameter("contactId", contactId.ToString());
             if (!string.IsNullOrEmpty(fiscalCode))
-                request.AddQueryParameter("fiscalCode", fiscalCode.ToString());
+                request.AddQueryParameter("fiscalCode", fiscalCode);
             if (!string.IsNullOrEmpty(fidelityCardBarcode))
-                request.AddQueryParameter("fidelityCardBarcode", fidelityCardBarcode.ToString());
+                request.AddQueryParameter("fidelityCardBarcode", fidelityCardBarcode);
 
             // optional exist parameter
             request.AddQueryParameter("exist", "true");
@@ -293,7 +292,7 @@ namespace TelleRen
         }
         public void SqlExecuteNonQuery(SqlCommand cmd)
         {
-            IRestResponse response = ExecuteSqlCommand(cmd);
+            ExecuteSqlCommand(cmd);
         }
 
 
@@ -604,7 +603,7 @@ namespace TelleRen
             {
                 // check if the DatabaseOperationsType setting is set to API
                 // in that case, we use the APIDatabaseOperations class
-                var operationType = Convert.ToString(SettingsHelper.GetSettingFromDataBase("DatabaseOperationsType", null, "", "SQL"));
+                var operationType = SettingsHelper.GetSettingFromDataBase("DatabaseOperationsType", null, "", "SQL");
 
                 bool useAPI = operationType == "API";
 

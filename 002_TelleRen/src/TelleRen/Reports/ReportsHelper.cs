@@ -75,8 +75,7 @@ namespace TelleRen.Reports
         /// <returns></returns>
         public static MarketingAgreementReport CreateMarketingAgreementReport(UnitOfWork unitOfWork, Contacts contact, byte[] signature)
         {
-            var report = new MarketingAgreementReport(contact, unitOfWork, Defaults.ConnectionString, signature);
-            return report;
+            return new MarketingAgreementReport(contact, unitOfWork, Defaults.ConnectionString, signature);
         }
 
         /// <summary>
@@ -88,8 +87,7 @@ namespace TelleRen.Reports
         /// <returns></returns>
         public static SensitiveDataAgreementReport CreateSensitiveDataReport(UnitOfWork unitOfWork, Contacts contact, byte[] signature)
         {
-            var report = new SensitiveDataAgreementReport(contact, unitOfWork, Defaults.ConnectionString, signature);
-            return report;
+            return new SensitiveDataAgreementReport(contact, unitOfWork, Defaults.ConnectionString, signature);
         }
 
     /// <summary>
@@ -118,8 +116,7 @@ namespace TelleRen.Reports
         {
             var report = new ConformityReport(glasses, Defaults.ConnectionString);
             // The returned stream belongs to the caller, who must dispose it.
-            var memoryStream = report.ExportToPdf();
-            return memoryStream;
+            return report.ExportToPdf();
         }
 
     public static MemoryStream CreateClinicalStatusReportPDF(Guid clinicalStatusId)
@@ -141,14 +138,12 @@ namespace TelleRen.Reports
       if (clinicalStatus.PrescriptionType == "GL")
       {
         var report = new GlassesClinicalStatusReport(unitOfWork, clinicalStatus, Defaults.ConnectionString);
-        var memoryStream = report.ExportToPdf();
-        return memoryStream;
+        return report.ExportToPdf();
       }
       else if (clinicalStatus.PrescriptionType == "CL")
       {
         var report = new ContactLensesClinicalStatusReport(unitOfWork, clinicalStatus, Defaults.ConnectionString);
-        var memoryStream = report.ExportToPdf();
-        return memoryStream;
+        return report.ExportToPdf();
       }
       else
         return null;
@@ -235,12 +230,12 @@ namespace TelleRen.Reports
 
               // Bound to myTransaction, so the certification and numbering are undone if any later
               // step fails before Commit.
-              SqlCommand cmdCountersRestore = new SqlCommand("PosInvoicesCertify_1_10_20", myConnection, myTransaction);
-              cmdCountersRestore.CommandType = CommandType.StoredProcedure;
-              cmdCountersRestore.Parameters.Add("@ReceiptId", SqlDbType.UniqueIdentifier).Value = receiptId;
-              cmdCountersRestore.Parameters.Add("@ContactId", SqlDbType.UniqueIdentifier).Value = contactId;
-              cmdCountersRestore.Parameters.Add("@TransactionSign", SqlDbType.Int).Value = operation;
-              DatabaseOperations.SqlExecuteNonQuery(cmdCountersRestore);
+              SqlCommand cmdInvoicesCertify = new SqlCommand("PosInvoicesCertify_1_10_20", myConnection, myTransaction);
+              cmdInvoicesCertify.CommandType = CommandType.StoredProcedure;
+              cmdInvoicesCertify.Parameters.Add("@ReceiptId", SqlDbType.UniqueIdentifier).Value = receiptId;
+              cmdInvoicesCertify.Parameters.Add("@ContactId", SqlDbType.UniqueIdentifier).Value = contactId;
+              cmdInvoicesCertify.Parameters.Add("@TransactionSign", SqlDbType.Int).Value = operation;
+              DatabaseOperations.SqlExecuteNonQuery(cmdInvoicesCertify);
 
               // Gets the same connection and transaction so its reads see the uncommitted
               // certification. It must be filled and saved before Commit.
@@ -300,8 +295,7 @@ namespace TelleRen.Reports
       // The PDF is produced immediately. The returned stream belongs to the caller, who must
       // dispose it.
       var report = new WorkOrderReport(unitOfWork, order, Defaults.ConnectionString);
-      var memoryStream = report.ExportToPdf();
-      return memoryStream;
+      return report.ExportToPdf();
     }
 
     /// <summary>
@@ -316,8 +310,7 @@ namespace TelleRen.Reports
       var attachment = unitOfWork.GetObjectByKey<Attachments>(attachmentId);
       // Always builds the sensitive data agreement, whatever the attachment's LayoutType, unlike
       // LoadDataReport.
-      var report = new SensitiveDataAgreementReport(attachment, Defaults.ConnectionString, false);
-      return report;
+      return new SensitiveDataAgreementReport(attachment, Defaults.ConnectionString, false);
     }
 
 
