@@ -5,7 +5,7 @@ namespace TelleRen
     /// <summary>
     /// Report source that is its own single row.
     /// </summary>
-    public class PrivacyReportData : System.Collections.ArrayList
+    public class PrivacyReportData : ArrayList
     {
         public string companyNameAndAdress { get; set; }
         public string companyName { get; set; }
