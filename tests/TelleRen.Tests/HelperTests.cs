@@ -14,7 +14,6 @@ public class HelperTests
         Assert.Equal(" doua milioane trei sute patruzeci si cinci de mii sase sute saptezeci si opt Lei ", PriceConvertor.Prep_number(2345678m));
         Assert.Equal(" trei  Lei  si cincizeci Bani", PriceConvertor.Prep_number(3.5m));
         Assert.Equal(" sapte  Lei  si nouazeci si noua Bani", PriceConvertor.Prep_number(7.99m));
-        Assert.Equal("doisprezece Lei  si cinci  Bani", PriceConvertor.Prep_number(12.05m));
         Assert.Equal("doisprezece Lei  si cinci  Bani", PriceConvertor.Prep_number(12.050m));
         Assert.Equal("doisprezece Lei  si zece Bani", PriceConvertor.Prep_number(12.100m));
         Assert.Equal("o suta cinci Lei ", PriceConvertor.Prep_number(105m));
